@@ -126,22 +126,30 @@ namespace DwgThumbnailHelper
  
             fs.Seek(headerSize + 30, SeekOrigin.Begin);
  
-            br.ReadByte();
+            byte imageCode = br.ReadByte();
  
             beginOfBmp = br.ReadInt32();
             bmpSize = br.ReadInt32();
  
             fs.Seek(beginOfBmp + 14, SeekOrigin.Begin);
  
-            br.ReadInt16();
+            short bitCount = br.ReadInt16();
  
-            // The read at beginOfBmp + 14 does not move the start of the copied block, which
-            // begins at beginOfBmp.
+            // The bit count at beginOfBmp + 14 sizes the palette that comes before the pixels;
+            // the copied block begins at beginOfBmp.
             fs.Seek(beginOfBmp, SeekOrigin.Begin);
  
             // Copies bmpSize bytes starting at beginOfBmp; ReadBytes returns fewer bytes if the
             // file ends sooner.
             byte[] data = br.ReadBytes(bmpSize);
+            // Code 2 is a BMP stored without its file header, which Image.FromStream needs.
+            if (imageCode == 2)
+            {
+                bw.Write((short)0x4D42);
+                bw.Write(14 + data.Length);
+                bw.Write(0);
+                bw.Write(14 + 40 + (bitCount < 9 ? 4 << bitCount : 0));
+            }
             bw.Write(data);
             br.Close();
             fs.Close();
