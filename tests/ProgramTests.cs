@@ -12,6 +12,15 @@ namespace DwgThumbnailHelper.Tests
             "iVBORw0KGgoAAAANSUhEUgAAAAMAAAACCAIAAAASFvFNAAAAEElEQVR42mM4IScHQQxwFgBBAAYZ1ETuGQAAAABJRU5ErkJggg==");
 
         readonly string folder = Directory.CreateTempSubdirectory().FullName;
+        readonly string dwg, bmp;
+
+        public ProgramTests()
+        {
+            dwg = Path.Combine(folder, "drawing.dwg");
+            bmp = Path.Combine(folder, "out", "drawing.bmp");
+            Directory.CreateDirectory(Path.Combine(folder, "config"));
+            Directory.CreateDirectory(Path.GetDirectoryName(bmp));
+        }
 
         // The preview block's address at byte 13; at that address + 30 the image code, start and size.
         static byte[] Drawing(byte code, byte[] image)
@@ -46,16 +55,13 @@ namespace DwgThumbnailHelper.Tests
         // Starts the program as its caller does and returns the bitmap it leaves, or null.
         byte[] Run(byte[] drawing, params string[] args)
         {
-            string dwg = Path.Combine(folder, "drawing.dwg"), bmp = Path.Combine(folder, "out", "drawing.bmp");
-            Directory.CreateDirectory(Path.Combine(folder, "config"));
-            Directory.CreateDirectory(Path.GetDirectoryName(bmp));
             File.WriteAllBytes(dwg, drawing);
             File.WriteAllText(bmp, "old");
             var start = new ProcessStartInfo("mono") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "DwgThumbnailHelper.exe") } };
             start.Environment["XDG_CONFIG_HOME"] = Path.Combine(folder, "config");
             start.Environment["MONO_IOMAP"] = "all";
-            foreach (string arg in args.Length == 0 ? new[] { dwg, bmp, "Autodesk" } : args)
-                start.ArgumentList.Add(arg.Replace("{dwg}", dwg).Replace("{bmp}", bmp));
+            foreach (string arg in args)
+                start.ArgumentList.Add(arg);
             Process.Start(start).WaitForExit();
             return File.Exists(bmp) ? File.ReadAllBytes(bmp) : null;
         }
@@ -70,22 +76,22 @@ namespace DwgThumbnailHelper.Tests
         [Fact]
         public void PngPreviewGivesBitmapOfItsSize()
         {
-            AssertBitmap(Run(Drawing(6, Png)), 3, 2);
+            AssertBitmap(Run(Drawing(6, Png), dwg, bmp, "Autodesk"), 3, 2);
         }
 
         [Fact]
         public void BmpPreviewGivesBitmapOfItsSize()
         {
-            AssertBitmap(Run(Drawing(2, Dib(33, 47))), 33, 47);
+            AssertBitmap(Run(Drawing(2, Dib(33, 47)), dwg, bmp, "Autodesk"), 33, 47);
         }
 
         [Fact]
         public void RefusalsAndFailuresWriteNoBitmap()
         {
             byte[] drawing = Drawing(6, Png);
-            Assert.Equal("old", System.Text.Encoding.ASCII.GetString(Run(drawing, "{dwg}", "{bmp}", "Someone")));
-            Assert.Equal("old", System.Text.Encoding.ASCII.GetString(Run(drawing, "{dwg}", "{bmp}")));
-            Assert.Null(Run(drawing[..40]));
+            Assert.Equal("old"u8.ToArray(), Run(drawing, dwg, bmp, "Someone"));
+            Assert.Equal("old"u8.ToArray(), Run(drawing, dwg, bmp));
+            Assert.Null(Run(drawing[..40], dwg, bmp, "Autodesk"));
         }
     }
 }
