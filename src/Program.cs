@@ -70,8 +70,8 @@ namespace DwgThumbnailHelper
                                     // The copy sits beside the output bitmap, named after the
                                     // drawing with "_Temp.dwg", so a leftover from an earlier run
                                     // is deleted first.
-                                    string tempDwgPath = Path.GetDirectoryName(bmpPath) + "\\" +
-                                        Path.GetFileNameWithoutExtension(dwgPath) + "_Temp.dwg";
+                                    string tempDwgPath = Path.Combine(Path.GetDirectoryName(bmpPath),
+                                        Path.GetFileNameWithoutExtension(dwgPath) + "_Temp.dwg");
                                     if (File.Exists(tempDwgPath))
                                     {
                                         File.Delete(tempDwgPath);
@@ -79,10 +79,16 @@ namespace DwgThumbnailHelper
                                     // File.Copy without overwrite would throw if the temp file
                                     // still existed.
                                     File.Copy(dwgPath, tempDwgPath);
-                                    GetDwgImage(tempDwgPath, bmpPath);
-                                    if (File.Exists(tempDwgPath))
+                                    try
                                     {
-                                        File.Delete(tempDwgPath);
+                                        GetDwgImage(tempDwgPath, bmpPath);
+                                    }
+                                    finally
+                                    {
+                                        if (File.Exists(tempDwgPath))
+                                        {
+                                            File.Delete(tempDwgPath);
+                                        }
                                     }
                                 }
                                 catch (Exception)
@@ -106,9 +112,7 @@ namespace DwgThumbnailHelper
  
         public static void GetDwgImage(string dwgFileName, string bmpFileName)
         {
-            FileStream fs = null;
             int headerSize = 0; //thumbnail offset addr
-            BinaryReader br = null;
             int beginOfBmp = 0;
             int bmpSize = 0;
             MemoryStream ss = new MemoryStream();
@@ -116,8 +120,8 @@ namespace DwgThumbnailHelper
             Image foo = null;
             // FileShare.Read lets this open fail with IOException when another process holds write
             // access, which triggers the copy fallback.
-            fs = new FileStream(dwgFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-            br = new BinaryReader(fs);
+            using FileStream fs = new FileStream(dwgFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using BinaryReader br = new BinaryReader(fs);
  
             // Reads a little-endian 32-bit value at byte 13; the next seek is relative to it, so a
             // corrupt file can send the reader past the end and throw.

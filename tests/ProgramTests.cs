@@ -59,7 +59,6 @@ namespace DwgThumbnailHelper.Tests
             File.WriteAllText(bmp, "old");
             var start = new ProcessStartInfo("mono") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "DwgThumbnailHelper.exe") } };
             start.Environment["XDG_CONFIG_HOME"] = Path.Combine(folder, "config");
-            start.Environment["MONO_IOMAP"] = "all";
             foreach (string arg in args)
                 start.ArgumentList.Add(arg);
             Process.Start(start).WaitForExit();
