@@ -112,7 +112,7 @@ namespace DwgThumbnailHelper
  
         public static void GetDwgImage(string dwgFileName, string bmpFileName)
         {
-            int headerSize = 0; //thumbnail offset addr
+            int thumbnailOffset = 0; //thumbnail offset addr
             int beginOfBmp = 0;
             int bmpSize = 0;
             MemoryStream ss = new MemoryStream();
@@ -126,9 +126,9 @@ namespace DwgThumbnailHelper
             // Reads a little-endian 32-bit value at byte 13; the next seek is relative to it, so a
             // corrupt file can send the reader past the end and throw.
             fs.Seek(13, SeekOrigin.Begin);
-            headerSize = br.ReadInt32();
+            thumbnailOffset = br.ReadInt32();
  
-            fs.Seek(headerSize + 30, SeekOrigin.Begin);
+            fs.Seek(thumbnailOffset + 30, SeekOrigin.Begin);
  
             byte imageCode = br.ReadByte();
  
