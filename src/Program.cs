@@ -117,7 +117,7 @@ namespace DwgThumbnailHelper
             int bmpSize = 0;
             MemoryStream ss = new MemoryStream();
             BinaryWriter bw = new BinaryWriter(ss);
-            Image foo = null;
+            Image image = null;
             // FileShare.Read lets this open fail with IOException when another process holds write
             // access, which triggers the copy fallback.
             using FileStream fs = new FileStream(dwgFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -160,11 +160,11 @@ namespace DwgThumbnailHelper
             // Rewind after writing, or Image.FromStream would start at the end of the stream and
             // find no data.
             ss.Seek(0, SeekOrigin.Begin);
-            foo = Image.FromStream(ss);
-            foo.Save(bmpFileName, ImageFormat.Bmp);
+            image = Image.FromStream(ss);
+            image.Save(bmpFileName, ImageFormat.Bmp);
             bw.Close();
             ss.Close();
-            foo.Dispose();
+            image.Dispose();
         }
  
         /// <summary>
